@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using System;
+
+using Microsoft.UpdateServices.Administration;
+
+using NLog;
+
+using Elratix.Pma.WsusPublisher.IO;
+
+namespace Elratix.Pma.WsusPublisher.Actions;
+
+internal class GetSignCert : IAction 
+{
+    private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+    public int? Run(Dictionary<string, string> arguments, FsStore fsStore)
+    {
+        const string KEY = "file-name";
+        // The key "file-name" is required. Without it this throws instead of contacting the
+        // server.
+        if (arguments.ContainsKey(KEY)) 
+        {
+            var outFile = arguments[KEY];
+            var updateServerInfo = AdminProxy.GetUpdateServer();
+            updateServerInfo.GetConfiguration().GetSigningCertificate(outFile);
+            logger.Info("Package signing certificate saved as {0}", outFile);
+        }
+        else 
+        {
+            throw new ArgumentException("Certificate file name was missed", "arguments");
+        }
+        // Null is returned on success.
+        return null;
+    }
+}
