@@ -21,6 +21,8 @@ namespace Elratix.Pma.WsusPublisher
 		public const string WSUSP_FILE_NAME_PARAM = "file-name";
 
 		public const string WSUSP_UPDATE_PUBLISHED_INFO_CMD = "published-info";
+		public const string WSUSP_UPDATE_INFO_CMD = "update-info";
+		public const string WSUSP_REMOVE_CMD = "remove";
 
 		public const string WSUSP_PRODUCT_KEY_NAME = "product-key";
 		public const string WSUSP_PRODUCT_PACKAGES_NAME = "packages";

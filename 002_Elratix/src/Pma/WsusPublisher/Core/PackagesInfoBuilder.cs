@@ -3,6 +3,7 @@ namespace Elratix.Pma.WsusPublisher.Core {
 	using System.Collections.Generic;
 	using System.Collections.ObjectModel;
 	using System.Linq;
+	using Elratix.Pma.Common;
 	using Elratix.Pma.Common.PList;
 	using Elratix.Pma.WsusPublisher.IO;
 	using NLog;

@@ -5,6 +5,7 @@ namespace Elratix.Pma.WsusPublisher.Core {
 	using System.Linq;
 	using System.IO;
 	using System.IO.Compression;
+	using Elratix.Pma.Common;
 	using Elratix.Pma.Common.PList;
 	using NLog;
 

@@ -9,7 +9,7 @@ using Elratix.Pma.Common.PList;
 namespace Elratix.Pma.WsusPublisher.Core
 {
 	enum UpdateMetaInfoRepoState {
-		NotInitialized,
+		New,
 		Initialized
 	}
 
