@@ -24,7 +24,7 @@ namespace Elratix.Pma.Common
 			var memberExpr = expression as MemberExpression;
 			if (memberExpr != null)
 			{
-				if (compound && memberExpr.Expression.NodeType == ExpressionType.MemberAccess)
+				if (compound && memberExpr.Expression != null && memberExpr.Expression.NodeType == ExpressionType.MemberAccess)
 					return GetMemberName(memberExpr.Expression, true) + "." + memberExpr.Member.Name;
                 return memberExpr.Member.Name;
             }
@@ -33,10 +33,10 @@ namespace Elratix.Pma.Common
 			if (unaryExpr != null)
 			{
 				// Convert appears when a value-type property is boxed for Func<object>. The
-				// operand is then read with compound forced on.
+				// operand is then read as the property itself.
 				if (unaryExpr.NodeType != ExpressionType.Convert)
 					throw new System.InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "Cannot interpret member from {0}", expression));
-				return GetMemberName(unaryExpr.Operand, true);
+				return GetMemberName(unaryExpr.Operand, compound);
 			}
 			// Method calls, constants and any other shapes throw.
 			throw new System.InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "Could not determine member from {0}", expression));

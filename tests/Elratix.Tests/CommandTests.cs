@@ -45,7 +45,8 @@ namespace Elratix.Tests
 						{ "English", new Dictionary<string, object> { { "title", "Title " + p.Key },
 							{ "description", new Base64Tag(Convert.ToBase64String(Encoding.UTF8.GetBytes("<p>About " + p.Key + "</p>"))) } } } } } })) },
 					{ "PostDate", DateTime.UtcNow },
-					{ "Packages", new List<object> { new Dictionary<string, object> { { "MetadataURL", p.Value } } } } }) } }));
+					{ "Packages", new List<object> { new Dictionary<string, object> { { "MetadataURL", p.Value } },
+						new Dictionary<string, object> { { "MetadataURL", p.Value + ".missing" } } } } }) } }));
 		}
 
 		public void Dispose()

@@ -110,6 +110,23 @@ namespace Elratix.Tests
 		}
 	}
 
+	public class CachedFileStorageTests
+	{
+		[Fact]
+		public void AQueryGivesAFileNameWithoutTheQueryCharacter()
+		{
+			var dir = Directory.CreateTempSubdirectory("elratix-").FullName;
+			var source = new Uri(Path.Combine(dir, "source.cab")).AbsoluteUri;
+			File.WriteAllText(Path.Combine(dir, "source.cab"), "cab");
+			var storage = new CachedFileStorage(new FsStore(() => Path.Combine(dir, "cache")));
+			var path = storage.GetLocalPath(source + "?v=1");
+			Assert.Equal("cab", File.ReadAllText(path));
+			Assert.NotEqual(path, storage.GetLocalPath(source + "?v=2"));
+			Assert.DoesNotContain("?", path);
+			Directory.Delete(dir, true);
+		}
+	}
+
 	[Collection("Environment")]
 	public class WebClientFactoryTests
 	{

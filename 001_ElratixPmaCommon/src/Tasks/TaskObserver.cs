@@ -82,14 +82,15 @@ namespace Elratix.Pma.Common.Tasks
 			base.InvokeDoneEvent(x);
 
 			var handler = Done;
-			if (handler != null) handler((T) x.Item1);
+			if (handler != null) handler(((Tuple<T>) x.Item1).Item1);
 		}
 
 
 		protected override Tuple<object, Exception> CreateTaskResult(Task t)
 		{
 			if (t.IsFaulted || t.IsCanceled)  return Tuple.Create<object, Exception>(null, t.Exception);
-			return Tuple.Create<object, Exception>(((Task<T>)t).Result, null);
+			// The result is boxed in a Tuple, so a null result still reads as done.
+			return Tuple.Create<object, Exception>(Tuple.Create(((Task<T>)t).Result), null);
 		}
 	}
 

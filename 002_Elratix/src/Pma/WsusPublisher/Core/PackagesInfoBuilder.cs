@@ -53,7 +53,7 @@ namespace Elratix.Pma.WsusPublisher.Core {
 				}
 			} catch (Exception ex) {
 				Logger.Warn(ex, "Unable to get package info from {0}", url);
-				throw;
+				return null;
 			}
 		}
 

@@ -38,11 +38,11 @@ namespace Elratix.Pma.WsusPublisher.IO
 
       Logger.Trace("Uri requested: {0}", uriString);
       var uri = new Uri(uriString);
-      // PathAndQuery keeps the query string, so addresses that differ only in their query map to
-      // different cache entries.
-      var pathAndQuery = uri.PathAndQuery; // $$$ important to use PathAndQuery instead of AbsolutePath!
+      // The query string is kept, escaped into the file name, so addresses that differ only in
+      // their query map to different cache entries and no '?' reaches the path.
+      var pathAndQuery = uri.AbsolutePath + Uri.EscapeDataString(uri.Query); // $$$ important to keep the query, escaped, not AbsolutePath alone!
       // Strips the root so the cache path stays relative to the store, for example
-      // "/updates/a.cab?x=1" becomes "updates/a.cab?x=1".
+      // "/updates/a.cab?x=1" becomes "updates/a.cab%3Fx%3D1".
       var url = pathAndQuery.Substring(Path.GetPathRoot(pathAndQuery).Length); // $$$ see first note
 
       var filePath = _store.GetFilePath(Path.GetFileName(url), Path.GetDirectoryName(url));
