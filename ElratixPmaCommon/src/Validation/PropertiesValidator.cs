@@ -144,10 +144,10 @@ namespace Elratix.Pma.Common.Validation
 			var propName = PropertyName.For(propExp);
 			if (_validators.TryGetValue(propName, out ctx))
 			{
-				var oldVaidator = ctx.Validator;
+				var oldValidator = ctx.Validator;
 				ctx.Validator = () =>
 								{
-									var res = oldVaidator();
+									var res = oldValidator();
 									return res.IsNullOrEmpty() ? validator() : res;
 								};
 				ctx.Result = null;

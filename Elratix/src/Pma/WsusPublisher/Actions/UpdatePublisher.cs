@@ -54,7 +54,7 @@ namespace Elratix.Pma.WsusPublisher.Actions
 					// Built on first access from every Apple update on the server, mapped through
 					// the local store to catalog product ids; updates with no stored product id
 					// are dropped, so those products count as unpublished.
-					var tmUpdates = new Lazy<HashSet<string>>(() => {
+					var publishedProductIds = new Lazy<HashSet<string>>(() => {
 						return new HashSet<string>(
 							from x in AppleUpdatesEnumerator.AppleUpdates(updateServer.Value)
 							let u = x.Item2
@@ -63,7 +63,7 @@ namespace Elratix.Pma.WsusPublisher.Actions
 						);
                     });
 
-					var asFactory = new AusProductFactory(proxyWC.DownloadData);
+					var ausProductFactory = new AusProductFactory(proxyWC.DownloadData);
 
 					int total = catalogProductsDict.Count;
 					int filtered = 0;
@@ -84,7 +84,7 @@ namespace Elratix.Pma.WsusPublisher.Actions
 							continue;
 						}
 
-						if (tmUpdates.Value.Contains(productId)) {
+						if (publishedProductIds.Value.Contains(productId)) {
 							Logger.Trace("Package '{0}' already published", productId);
 							++alreadyPublished;
 							continue;
@@ -95,7 +95,7 @@ namespace Elratix.Pma.WsusPublisher.Actions
 						string bundleRootPath = string.Empty;
 						try {
 							var pkgData = SoftwareDistributionPackageFactory
-								.PrepareFilesForPublishing(asFactory.ReadFrom(productId, (IDictionary<string, object>)i.Value), tempDirStore.Value);
+								.PrepareFilesForPublishing(ausProductFactory.ReadFrom(productId, (IDictionary<string, object>)i.Value), tempDirStore.Value);
 
 							bundleRootPath = pkgData.RootPath;
 

@@ -42,7 +42,7 @@ namespace Elratix.Pma.WsusPublisher.Core {
 			if (plistNode != null) {
 				var plistSerializator = new PListSerializator();
 				var plist = (IDictionary<string, object>)plistSerializator.Read(plistNode);
-				return PostprocessPList(plist);
+				return PostProcessPList(plist);
 			}
 
 			var pkgInfoNode = doc.SelectSingleNode("/pkg-info");
@@ -56,7 +56,7 @@ namespace Elratix.Pma.WsusPublisher.Core {
 			return EmptyDictionary;
 		}
 
-		static IDictionary<string, object> PostprocessPList(IDictionary<string, object> plist)
+		static IDictionary<string, object> PostProcessPList(IDictionary<string, object> plist)
 		{
 			var identifier = plist.Get("CFBundleIdentifier");
 			var version = plist.Get("CFBundleShortVersionString");
