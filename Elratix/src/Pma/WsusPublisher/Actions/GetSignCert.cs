@@ -15,12 +15,11 @@ internal class GetSignCert : IAction
 
     public int? Run(Dictionary<string, string> arguments, FsStore fsStore)
     {
-        const string KEY = "file-name";
         // The key "file-name" is required. Without it this throws instead of contacting the
         // server.
-        if (arguments.ContainsKey(KEY)) 
+        if (arguments.ContainsKey(Constants.WSUSP_FILE_NAME_PARAM)) 
         {
-            var outFile = arguments[KEY];
+            var outFile = arguments[Constants.WSUSP_FILE_NAME_PARAM];
             var updateServerInfo = AdminProxy.GetUpdateServer();
             updateServerInfo.GetConfiguration().GetSigningCertificate(outFile);
             logger.Info("Package signing certificate saved as {0}", outFile);

@@ -22,7 +22,7 @@ internal class PublishedUpdatesInfo : IAction
 
     public int? Run(Dictionary<string, string> arguments, FsStore fsStore) 
     {
-        if (!arguments.ContainsKey("file-name"))
+        if (!arguments.ContainsKey(Constants.WSUSP_FILE_NAME_PARAM))
         {
             throw new ArgumentException("No output name specified", "arguments");
         }
@@ -30,7 +30,7 @@ internal class PublishedUpdatesInfo : IAction
         // The server connection is lazy, so it is opened only if the meta cache must be built.
         var updateServer = new Lazy<IUpdateServer>(Microsoft.UpdateServices.Administration.AdminProxy.GetUpdateServer);
 
-        var outFilepath = arguments["file-name"];
+        var outFilepath = arguments[Constants.WSUSP_FILE_NAME_PARAM];
         Logger.Debug("Output file path = {0}", outFilepath);
 
         // The output file is created and truncated before the repo opens. If building the repo
@@ -48,13 +48,12 @@ internal class PublishedUpdatesInfo : IAction
                 // Keys are the cached product ids, which are unique by the primary key, so Add
                 // does not clash here.
                 result.Add(item.Key, new Dictionary<string, object> {
-                    {"id", item.Value.Item1.ToString("D") },
-                    {"revision", item.Value.Item2},
-                    {"packages", meta.GetArray("packages", true)}
+                    {Constants.WSUSP_UPDATE_ID_NAME, item.Value.Item1.ToString("D") },
+                    {Constants.WSUSP_UPDATE_REVISION_NAME, item.Value.Item2},
+                    {Constants.WSUSP_PRODUCT_PACKAGES_NAME, meta.GetArray(Constants.WSUSP_PRODUCT_PACKAGES_NAME, true)}
                 });
             }
-            var serializer = new PListSerializator();
-            serializer.ToXml(result, output);
+            serializator.ToXml(result, output);
         }
         return null;
     }

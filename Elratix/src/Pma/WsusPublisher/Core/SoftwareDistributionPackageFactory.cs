@@ -22,23 +22,22 @@ namespace Elratix.Pma.WsusPublisher.Core {
 			var result = new FsStore(rootPathResolver);
 
 			var productBinDirectoryPath = result.GetSubDir("Bin");
-			var rootUpdateFilePath = Path.Combine(productBinDirectoryPath, "meta.plist");
-			byte[] rootUpdateMetaBytes = null;
+			var rootUpdateFilePath = Path.Combine(productBinDirectoryPath, Constants.WSUSP_PRODUCT_META_FILE_NAME);
 
 			InitializeSdp(sdp, ausProduct, rootUpdateFilePath);
 
 			var rootUpdateMeta = new Dictionary<string, object> {
-				{"product-key", ausProduct.Id},
-				{"packages", ausProduct.PackagesInfo}
+				{Constants.WSUSP_PRODUCT_KEY_NAME, ausProduct.Id},
+				{Constants.WSUSP_PRODUCT_PACKAGES_NAME, ausProduct.PackagesInfo}
 			};
 
 			// The callback writes the serialized bytes to meta.plist and returns them unchanged,
 			// so Meta holds exactly the file contents.
-			rootUpdateMetaBytes = new PListSerializator().ToXml(rootUpdateMeta, (bytes) => {
+			var rootUpdateMetaBytes = new PListSerializator().ToXml(rootUpdateMeta, (bytes) => {
 				using (var stream = File.Create(rootUpdateFilePath)) {
 					stream.Write(bytes, 0, bytes.Length);
 				}
-				return (bytes);
+				return bytes;
 			});
 
 			var xmlFilePath = result.GetFilePath(sdp.PackageId + ".xml");

@@ -43,7 +43,7 @@ internal class UpdateMetaInfoRepoFactory
                     if (cabContent != null) 
                     {
                         var metaInfo = (IDictionary<string, object>)plist.Read(Encoding.UTF8.GetString(cabContent));
-                        var ausProductId = DictionaryExtensions.GetDefault<string>(metaInfo, "product-key", null);
+                        var ausProductId = DictionaryExtensions.GetDefault<string>(metaInfo, Constants.WSUSP_PRODUCT_KEY_NAME, null);
                         if (string.IsNullOrEmpty(ausProductId))
                         {
                             Logger.Error($"Meta file doesn't containt product id ({update.Id.UpdateId}.{update.Id.RevisionNumber})");
@@ -85,7 +85,7 @@ internal class UpdateMetaInfoRepoFactory
         {
             byte[] contents;
             int length;
-            cab.ExtractFile("meta.plist", out contents, out length);
+            cab.ExtractFile(Constants.WSUSP_PRODUCT_META_FILE_NAME, out contents, out length);
             // Missing meta.plist is detected only when contents is null and length is 0.
             if (contents == null && length == 0) 
             {
