@@ -50,7 +50,7 @@ namespace Elratix.Pma.Common
 			for (int i = 0; i < input.Length; i++)
 			{
 				// Any code below 32 counts, including tab, CR and LF. DEL (127) does not.
-				if ((int)input[i] < 32)
+				if (input[i] < 32)
 					return true;
 			}
 			return false;

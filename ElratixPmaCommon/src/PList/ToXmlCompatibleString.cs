@@ -88,7 +88,7 @@ namespace Elratix.Pma.Common.PList
 
                     // Round-trip format, with fractional seconds and a suffix that depends on the
                     // value's Kind.
-                    return () => MakePair("date", ((DateTime) (input)).ToString("o"));
+                    return () => MakePair("date", ((DateTime) input).ToString("o"));
                 default:
                     // Base64Tag has no primitive TypeCode, so it lands here.
                     if (type == typeof (Base64Tag))

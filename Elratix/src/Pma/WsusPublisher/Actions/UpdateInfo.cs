@@ -97,7 +97,7 @@ internal class UpdateInfo : IAction
             return null;
         }
         // For example, "5" gives 5, while "0" or "-3" give null.
-        return intValue > 0 ? intValue : (int?)null;
+        return intValue > 0 ? intValue : null;
     }
 
     private bool GetBool(Dictionary<string, string> arguments, string argName) 

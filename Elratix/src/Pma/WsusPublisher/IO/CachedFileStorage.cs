@@ -40,10 +40,10 @@ namespace Elratix.Pma.WsusPublisher.IO
       var uri = new Uri(uriString);
       // The query string is kept, escaped into the file name, so addresses that differ only in
       // their query map to different cache entries and no '?' reaches the path.
-      var pathAndQuery = uri.AbsolutePath + Uri.EscapeDataString(uri.Query); // $$$ important to keep the query, escaped, not AbsolutePath alone!
+      var pathAndQuery = uri.AbsolutePath + Uri.EscapeDataString(uri.Query);
       // Strips the root so the cache path stays relative to the store, for example
       // "/updates/a.cab?x=1" becomes "updates/a.cab%3Fx%3D1".
-      var url = pathAndQuery.Substring(Path.GetPathRoot(pathAndQuery).Length); // $$$ see first note
+      var url = pathAndQuery.Substring(Path.GetPathRoot(pathAndQuery).Length);
 
       var filePath = _store.GetFilePath(Path.GetFileName(url), Path.GetDirectoryName(url));
       if (File.Exists(filePath))
